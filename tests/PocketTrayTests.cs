@@ -1,14 +1,45 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 using Microsoft.Win32;
 using Xunit;
 
+[Collection("tray")]
 public class PocketTrayTests
 {
+    [DllImport("user32.dll", CharSet = CharSet.Unicode)] static extern IntPtr FindWindow(string cls, string title);
+    [DllImport("user32.dll")] static extern bool PostMessage(IntPtr hwnd, int msg, IntPtr w, IntPtr l);
+
+    [Fact]
+    public void SwitchesReachTheRunningTray()
+    {
+        using (var tray = new Tray())
+        {
+            Assert.Equal(1, tray.Switch("--start"));
+            tray.Start();
+            Assert.True(Tray.Until(() => tray.Status().Contains("\"state\":\"ready\"")), tray.Status());
+            Assert.Equal(0, tray.Switch("--stop"));
+            Assert.True(Tray.Until(() => tray.Status().Contains("\"state\":\"stopped\"")), tray.Status());
+            Assert.Equal(0, tray.Switch("--start"));
+            Assert.True(Tray.Until(() => tray.Status().Contains("\"state\":\"ready\"")), tray.Status());
+            // Ready opened the pairing window; once it is closed, --pair opens it again.
+            Assert.True(Tray.Until(() => FindWindow(null, "Code Pocket · 绑定手机") != IntPtr.Zero));
+            PostMessage(FindWindow(null, "Code Pocket · 绑定手机"), 16, IntPtr.Zero, IntPtr.Zero);
+            Assert.True(Tray.Until(() => FindWindow(null, "Code Pocket · 绑定手机") == IntPtr.Zero));
+            Assert.Equal(0, tray.Switch("--pair"));
+            Assert.True(Tray.Until(() => FindWindow(null, "Code Pocket · 绑定手机") != IntPtr.Zero));
+            var bridge = int.Parse(System.Text.RegularExpressions.Regex.Match(tray.Status(), "\"bridgePid\":(\\d+)").Groups[1].Value);
+            Assert.Equal(0, tray.Switch("--exit"));
+            Assert.True(tray.Process.HasExited);
+            Assert.Throws<ArgumentException>(() => Process.GetProcessById(bridge));
+            Assert.Equal(1, tray.Switch("--start"));
+        }
+    }
+
     [Fact]
     public void AutostartSwitchesSetAndClearTheRunValue()
     {

@@ -13,7 +13,7 @@ using Xunit;
 /// The tray created in this process as Program.Main creates it (Program.Root is the test output
 /// folder, which holds the stand-ins), driven through its own menu items.
 /// </summary>
-[Collection("in-process tray")]
+[Collection("tray")]
 public class TrayMenuTests
 {
     [Fact]
