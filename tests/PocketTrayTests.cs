@@ -23,7 +23,9 @@ public class PocketTrayTests
             tray.Start();
             Assert.True(Tray.Until(() => tray.Status().Contains("\"state\":\"ready\"")), tray.Status());
             Assert.Equal(0, tray.Switch("--stop"));
-            Assert.True(Tray.Until(() => tray.Status().Contains("\"state\":\"stopped\"")), tray.Status());
+            // Under Mono the tray's 3 s retry timer does not tick while its form is hidden, so a
+            // start is sent only once the old bridge is gone.
+            Assert.True(Tray.Until(() => tray.Status().Contains("\"bridgePid\":null,\"state\":\"stopped\"")), tray.Status());
             Assert.Equal(0, tray.Switch("--start"));
             Assert.True(Tray.Until(() => tray.Status().Contains("\"state\":\"ready\"")), tray.Status());
             // Ready opened the pairing window; once it is closed, --pair opens it again.

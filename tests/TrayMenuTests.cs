@@ -23,7 +23,7 @@ public class TrayMenuTests
         {
             var bridge = host.Get<Process>("bridge").Id;
             host.Click("停止桥接");
-            Assert.True(Tray.Until(() => Gone(bridge) && host.Get<string>("state") == "stopped"));
+            Assert.True(Tray.Until(() => Gone(bridge) && host.Get<Process>("bridge") == null && host.Get<string>("state") == "stopped"));
             Assert.Contains("\"state\":\"stopped\"", File.ReadAllText(Path.Combine(Program.Data, "tray-status.json")));
             host.Click("启动桥接");
             Assert.True(Tray.Until(() => host.Get<string>("state") == "ready"));
