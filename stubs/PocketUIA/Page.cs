@@ -139,15 +139,14 @@ namespace PocketUIA
                 var user = Group("Message " + ++number + " of " + total, "article").Add(Heading("You said: " + turn.Prompt), Group().Add(Text(turn.Prompt)));
                 foreach (KeyValuePair<string, string> file in turn.Files) user.Add(Button(file.Key, () => preview = file));
                 string stem = "reply-" + ++number;
-                Turn reply = turn;
                 var article = Group("Message " + number + " of " + total, "article").Add(Heading("Claude responded: " + Summary(turn.Prompt)),
-                    Group().Add(new Element(Element.Button, "Thought about " + Summary(turn.Prompt)) { Expanded = () => reply.Expanded, OnExpand = open => reply.Expanded = open }));
+                    Group().Add(new Element(Element.Button, "Thought about " + Summary(turn.Prompt)) { Expanded = () => turn.Expanded, OnExpand = open => turn.Expanded = open }));
                 if (turn.Expanded) article.Add(Group().Add(Text("The message has " + Regex.Matches(turn.Prompt, @"\S+").Count + " words and " + turn.Prompt.Length + " characters.")));
                 article.Add(Group().Add(Text("Here is your message, quoted:")));
                 if (!turn.Running && !turn.Stopped)
-                    article.Add(Group("text").Add(Text(turn.Prompt, "code"), Button("Copy to clipboard", () => System.Windows.Forms.Clipboard.SetText(reply.Prompt))),
-                        Text("MD"), Group("Download " + stem).Add(new Element(Element.Button, "View " + stem) { Toggled = () => panel == reply, OnToggle = () => panel = panel == reply ? null : reply },
-                            Button("Download", () => { dialog = "save"; dialogValue = stem + ".md"; saved = FileContent(reply); })));
+                    article.Add(Group("text").Add(Text(turn.Prompt, "code"), Button("Copy to clipboard", () => System.Windows.Forms.Clipboard.SetText(turn.Prompt))),
+                        Text("MD"), Group("Download " + stem).Add(new Element(Element.Button, "View " + stem) { Toggled = () => panel == turn, OnToggle = () => panel = panel == turn ? null : turn },
+                            Button("Download", () => { dialog = "save"; dialogValue = stem + ".md"; saved = FileContent(turn); })));
                 document.Add(user, article);
             }
         }
