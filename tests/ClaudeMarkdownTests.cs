@@ -20,6 +20,7 @@ public class ClaudeMarkdownTests
     {
         var grid = Of("grid", Of("row", Of("columnheader", Text("a")), Of("columnheader", Text("b|c"))), Of("row", Of("gridcell", Text("1")), Of("gridcell", Text("2\n3"))));
         Assert.Equal("\n\n| a | b\\|c |\n| --- | --- |\n| 1 | 2 3 |\n\n", ClaudeMarkdown.Render(grid));
+        Assert.Equal("", ClaudeMarkdown.Render(Of("grid", Of("group"))));
     }
 
     [Fact]

@@ -57,6 +57,7 @@ internal static class Program
     private static int ActivatePairing()
     {
         var hwnd = FindWindow(null, Identity);
+        if (hwnd == IntPtr.Zero) return 1;
         uint processId;
         GetWindowThreadProcessId(hwnd, out processId);
         AllowSetForegroundWindow(processId);

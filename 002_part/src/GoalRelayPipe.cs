@@ -141,7 +141,7 @@ public sealed class GoalRelayPipe {
       // Setting Stopping under Gate before disposing makes Accept and Read treat the resulting
       // exceptions as shutdown rather than failure.
       lock (Gate) { Stopping = true; Listener.Dispose(); foreach (Client client in Connections.Values.ToArray()) { client.Dispose(); } }
-      try { clients.GetAwaiter().GetResult(); } catch (ObjectDisposedException) { } catch (IOException) { }
+      try { clients.GetAwaiter().GetResult(); } catch (Exception) { }
       Task[] pending;
       lock (Gate) { pending = Clients.ToArray(); }
       // Waits for every reader and writer, so each connection has emitted its closed event before
@@ -250,14 +250,15 @@ public sealed class GoalRelayPipe {
   }
   sealed class Output {
     /// <summary>
-    /// The bound of 64 lines means a stalled stdout fills the queue. TryAdd then fails, Failed is
-    /// set and Run stops instead of blocking callers that hold Gate.
+    /// The bound of 64 lines means a stalled stdout fills the queue. TryAdd then waits up to ten
+    /// seconds for room; if none comes, Failed is set and Run stops instead of blocking callers
+    /// that hold Gate for good.
     /// </summary>
     readonly BlockingCollection<string> Queue = new BlockingCollection<string>(64);
     readonly Thread Writer;
     public readonly TaskCompletionSource<bool> Failed = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
     public Output() { Writer = new Thread(Write) { IsBackground = true }; Writer.Start(); }
-    public void Emit(object value) { string text; lock (Json) { text = Json.Serialize(value); } if (!Queue.TryAdd(text)) { Failed.TrySetResult(true); } }
+    public void Emit(object value) { string text; lock (Json) { text = Json.Serialize(value); } if (!Queue.TryAdd(text, 10000)) { Failed.TrySetResult(true); } }
     void Write() { try { foreach (var text in Queue.GetConsumingEnumerable()) { Console.WriteLine(text); } } catch (IOException) { Failed.TrySetResult(true); } }
     /// <summary>
     /// Join is capped at one second, so a stuck stdout cannot hold up process exit.

@@ -53,9 +53,10 @@ internal static class ClaudeMarkdown
                         .Select(n => Render(n, inline: true).Trim().Replace("|", "\\|").Replace("\n", " "))
                         .ToArray())
                     .ToArray();
+                // A grid with no rows emits nothing.
+                if (rows.Length == 0) return "";
                 var lines = rows.Select(row => "| " + string.Join(" | ", row) + " |").ToList();
-                // The separator goes after the first row, which becomes the header. With no rows,
-                // rows[0] throws.
+                // The separator goes after the first row, which becomes the header.
                 lines.Insert(1, "| " + string.Join(" | ", rows[0].Select(cell => "---")) + " |");
                 return "\n\n" + string.Join("\n", lines) + "\n\n";
         }

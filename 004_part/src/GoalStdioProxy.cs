@@ -20,7 +20,7 @@ public static class GoalStdioProxy {
   if(config.Count!=required.Length || required.Any(k=>!config.ContainsKey(k)||!Absolute(config[k])))throw new InvalidDataException("Absolute paths required");
   // Exits early if the configured binary is this relay itself, which would otherwise relaunch
   // itself without end.
-  if(Path.GetFullPath(config["binary"]).Equals(Path.GetFullPath(Environment.GetCommandLineArgs()[0]),StringComparison.OrdinalIgnoreCase))throw new InvalidDataException("Recursive binary");
+  if(Path.GetFullPath(config["binary"]).Equals(Path.GetFullPath(typeof(GoalStdioProxy).Assembly.Location),StringComparison.OrdinalIgnoreCase))throw new InvalidDataException("Recursive binary");
   bool appServer=Command(args)=="app-server";
   string[] childArgs=appServer?new string[]{config["owner"],"--binary",config["binary"],"--helper",config["relay"],"--registry",config["registryDirectory"],"--"}.Concat(args).ToArray():args;
   var startInfo=new ProcessStartInfo(appServer?config["node"]:config["binary"],string.Join(" ",childArgs.Select(Quote)))
