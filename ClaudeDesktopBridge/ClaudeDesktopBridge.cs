@@ -9,7 +9,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Web.Script.Serialization;
-using PocketUIA;
+using UIAutomationClient;
 
 internal static class ClaudeDesktopBridge
 {
@@ -63,7 +63,7 @@ internal static class ClaudeDesktopBridge
         // later walk reads cached values instead of making a cross-process call per property.
         cache.TreeScope = (TreeScope)(TreeScope.TreeScope_Element | TreeScope.TreeScope_Children | TreeScope.TreeScope_Descendants);
         cache.TreeFilter = UI.RawViewCondition;
-        foreach (int property in new[] { 30003, 30005, 30008, 30010, 30011, 30022, 30045, 30101, 30102 })
+        foreach (int property in new[] { 30003, 30005, 30008, 30010, 30011, 30022, UIA_PropertyIds.UIA_ValueValuePropertyId, 30101, 30102 })
             cache.AddProperty(property);
         return cache;
     }
@@ -95,10 +95,10 @@ internal static class ClaudeDesktopBridge
         // trailing line breaks are trimmed.
         if (element.CachedControlType == ControlType.Edit)
         {
-            IUIAutomationTextPattern text = (IUIAutomationTextPattern)element.GetCurrentPattern(UIA_PatternIds.TextPatternId);
+            IUIAutomationTextPattern text = (IUIAutomationTextPattern)element.GetCurrentPattern(UIA_PatternIds.UIA_TextPatternId);
             return text.DocumentRange.GetText(-1).TrimEnd('\r', '\n');
         }
-        object value = element.GetCachedPropertyValue(UIA_PropertyIds.ValueValuePropertyId);
+        object value = element.GetCachedPropertyValue(UIA_PropertyIds.UIA_ValueValuePropertyId);
         return value as string ?? "";
     }
 
@@ -189,13 +189,13 @@ internal static class ClaudeDesktopBridge
     {
         // A disabled control is reported by name instead of being invoked with no effect.
         if (element.CachedIsEnabled == 0) throw new Exception("Claude 当前操作不可用：" + Name(element));
-        IUIAutomationInvokePattern invoke = (IUIAutomationInvokePattern)element.GetCurrentPattern(UIA_PatternIds.InvokePatternId);
+        IUIAutomationInvokePattern invoke = (IUIAutomationInvokePattern)element.GetCurrentPattern(UIA_PatternIds.UIA_InvokePatternId);
         invoke.Invoke();
     }
 
     private static void ActivateMenu(IUIAutomationElement element)
     {
-        IUIAutomationExpandCollapsePattern expand = (IUIAutomationExpandCollapsePattern)element.GetCurrentPattern(UIA_PatternIds.ExpandCollapsePatternId);
+        IUIAutomationExpandCollapsePattern expand = (IUIAutomationExpandCollapsePattern)element.GetCurrentPattern(UIA_PatternIds.UIA_ExpandCollapsePatternId);
         // Menus that are already open are left alone, so a repeated call does not close them.
         if (expand.CurrentExpandCollapseState == ExpandCollapseState.ExpandCollapseState_Collapsed) expand.Expand();
     }
@@ -403,7 +403,7 @@ internal static class ClaudeDesktopBridge
 
     private static void Type(IUIAutomationElement editor, string text)
     {
-        IUIAutomationValuePattern value = (IUIAutomationValuePattern)editor.GetCurrentPattern(UIA_PatternIds.ValuePatternId);
+        IUIAutomationValuePattern value = (IUIAutomationValuePattern)editor.GetCurrentPattern(UIA_PatternIds.UIA_ValuePatternId);
         value.SetValue(text);
     }
 
@@ -471,7 +471,7 @@ internal static class ClaudeDesktopBridge
 
     private static string Markdown(IUIAutomationElement root, IUIAutomationElement article, IUIAutomationElement heading, List<IUIAutomationElement> excluded)
     {
-        IUIAutomationTextPattern document = (IUIAutomationTextPattern)root.GetCurrentPattern(UIA_PatternIds.TextPatternId);
+        IUIAutomationTextPattern document = (IUIAutomationTextPattern)root.GetCurrentPattern(UIA_PatternIds.UIA_TextPatternId);
         return ClaudeMarkdown.Render(MarkdownNode(article, heading, document, excluded), false).Trim();
     }
 
@@ -488,7 +488,7 @@ internal static class ClaudeDesktopBridge
     {
         // An activity header is an expandable button that is not a popup trigger and not the "More
         // options" button.
-        return node.CachedControlType == ControlType.Button && Name(node) != "More options" && node.GetCurrentPattern(UIA_PatternIds.ExpandCollapsePatternId) != null &&
+        return node.CachedControlType == ControlType.Button && Name(node) != "More options" && node.GetCurrentPattern(UIA_PatternIds.UIA_ExpandCollapsePatternId) != null &&
             !Regex.IsMatch(Convert.ToString(node.GetCachedPropertyValue(30102)), "haspopup=(true|menu|dialog|listbox|tree|grid)(;|$)", RegexOptions.IgnoreCase);
     }
 
@@ -518,7 +518,7 @@ internal static class ClaudeDesktopBridge
             string title = Name(button);
             List<IUIAutomationElement> suppressed = new List<IUIAutomationElement> { child };
             IUIAutomationElement detail = null;
-            IUIAutomationExpandCollapsePattern expander = (IUIAutomationExpandCollapsePattern)button.GetCurrentPattern(UIA_PatternIds.ExpandCollapsePatternId);
+            IUIAutomationExpandCollapsePattern expander = (IUIAutomationExpandCollapsePattern)button.GetCurrentPattern(UIA_PatternIds.UIA_ExpandCollapsePatternId);
             if (expander.CurrentExpandCollapseState == ExpandCollapseState.ExpandCollapseState_Expanded && index + 1 < children.Count)
             {
                 // When expanded, the sibling right after the button may repeat the title. That
@@ -554,15 +554,15 @@ internal static class ClaudeDesktopBridge
             IUIAutomationElement collapsed = Elements(root)
                 .Where(e => Role(e) == "article" && Elements(e).Any(h => Role(h) == "heading" && Name(h).StartsWith("Claude responded:")))
                 .SelectMany(Elements)
-                .FirstOrDefault(e => ActivityButton(e) && ((IUIAutomationExpandCollapsePattern)e.GetCurrentPattern(UIA_PatternIds.ExpandCollapsePatternId)).CurrentExpandCollapseState == ExpandCollapseState.ExpandCollapseState_Collapsed);
+                .FirstOrDefault(e => ActivityButton(e) && ((IUIAutomationExpandCollapsePattern)e.GetCurrentPattern(UIA_PatternIds.UIA_ExpandCollapsePatternId)).CurrentExpandCollapseState == ExpandCollapseState.ExpandCollapseState_Collapsed);
             if (collapsed == null) return root;
             string title = Name(collapsed);
-            ((IUIAutomationExpandCollapsePattern)collapsed.GetCurrentPattern(UIA_PatternIds.ExpandCollapsePatternId)).Expand();
+            ((IUIAutomationExpandCollapsePattern)collapsed.GetCurrentPattern(UIA_PatternIds.UIA_ExpandCollapsePatternId)).Expand();
             root = Wait(delegate(IUIAutomationElement e)
             {
                 // Expansion is confirmed by finding an expanded activity button with the same
                 // title. Two activities with the same title can satisfy this check early.
-                return Elements(e).Any(n => Name(n) == title && ActivityButton(n) && ((IUIAutomationExpandCollapsePattern)n.GetCurrentPattern(UIA_PatternIds.ExpandCollapsePatternId)).CurrentExpandCollapseState == ExpandCollapseState.ExpandCollapseState_Expanded);
+                return Elements(e).Any(n => Name(n) == title && ActivityButton(n) && ((IUIAutomationExpandCollapsePattern)n.GetCurrentPattern(UIA_PatternIds.UIA_ExpandCollapsePatternId)).CurrentExpandCollapseState == ExpandCollapseState.ExpandCollapseState_Expanded);
             }, "展开执行过程");
         }
     }
@@ -646,7 +646,7 @@ internal static class ClaudeDesktopBridge
         // Only the attachment's file name part is appended, so the saved file stays inside the
         // given directory.
         string output = Path.Combine(Path.GetFullPath(Param(p, "directory").Replace('/', '\\')), finalName);
-        ((IUIAutomationValuePattern)save.GetCurrentPattern(UIA_PatternIds.ValuePatternId)).SetValue(output);
+        ((IUIAutomationValuePattern)save.GetCurrentPattern(UIA_PatternIds.UIA_ValuePatternId)).SetValue(output);
         Invoke(Elements(WindowTree()).Single(e => e.CachedAutomationId == "1" && e.CachedControlType == ControlType.Button));
         timer.Restart();
         while (!File.Exists(output) && timer.ElapsedMilliseconds < 10000) Thread.Sleep(100);
@@ -739,7 +739,7 @@ internal static class ClaudeDesktopBridge
                 // Download-style attachments are previewed by toggling their "View <name>" control
                 // instead of invoking the file entry.
                 IUIAutomationElement expander = children.Single(e => Name(e) == "View " + Path.GetFileNameWithoutExtension(file.name));
-                ((IUIAutomationTogglePattern)expander.GetCurrentPattern(UIA_PatternIds.TogglePatternId)).Toggle();
+                ((IUIAutomationTogglePattern)expander.GetCurrentPattern(UIA_PatternIds.UIA_TogglePatternId)).Toggle();
             }
             else
             {
@@ -835,7 +835,7 @@ internal static class ClaudeDesktopBridge
     {
         IUIAutomationElement root = Root();
         IUIAutomationElement picker = Elements(root).Single(e => e.CachedControlType == ControlType.Button && Name(e).StartsWith("Model: "));
-        IUIAutomationExpandCollapsePattern expanded = (IUIAutomationExpandCollapsePattern)picker.GetCurrentPattern(UIA_PatternIds.ExpandCollapsePatternId);
+        IUIAutomationExpandCollapsePattern expanded = (IUIAutomationExpandCollapsePattern)picker.GetCurrentPattern(UIA_PatternIds.UIA_ExpandCollapsePatternId);
         if (expanded.CurrentExpandCollapseState == ExpandCollapseState.ExpandCollapseState_Expanded) expanded.Collapse();
         Wait(e => !Elements(e).Any(a => a.CachedControlType == ControlType.Menu), "收起模型菜单");
     }
@@ -864,13 +864,13 @@ internal static class ClaudeDesktopBridge
         if (value == "standard" || value == "extended")
         {
             IUIAutomationElement item = Elements(menu).Single(e => Role(e) == "menuitemcheckbox" && e.CachedIsEnabled != 0 && EffortKey(Name(e)) == "extended");
-            IUIAutomationTogglePattern toggle = (IUIAutomationTogglePattern)item.GetCurrentPattern(UIA_PatternIds.TogglePatternId);
+            IUIAutomationTogglePattern toggle = (IUIAutomationTogglePattern)item.GetCurrentPattern(UIA_PatternIds.UIA_TogglePatternId);
             if ((toggle.CurrentToggleState == ToggleState.ToggleState_On) != (value == "extended")) toggle.Toggle();
         }
         else
         {
             IUIAutomationElement item = Elements(menu).Single(e => Role(e) == "menuitemradio" && e.CachedIsEnabled != 0 && EffortKey(Name(e)) == value);
-            ((IUIAutomationSelectionItemPattern)item.GetCurrentPattern(UIA_PatternIds.SelectionItemPatternId)).Select();
+            ((IUIAutomationSelectionItemPattern)item.GetCurrentPattern(UIA_PatternIds.UIA_SelectionItemPatternId)).Select();
         }
         Wait(e => CurrentEffort(e) == value, "设置思考强度 " + value);
         CloseModelMenu();
@@ -903,7 +903,7 @@ internal static class ClaudeDesktopBridge
             dialog = Elements(WindowTree()).SingleOrDefault(e => e.CachedAutomationId == "1148" && e.CachedControlType == ControlType.Edit);
         }
         if (dialog == null) throw new Exception("Claude 文件选择器尚未准备好");
-        ((IUIAutomationValuePattern)dialog.GetCurrentPattern(UIA_PatternIds.ValuePatternId)).SetValue(string.Join(" ", files.Select(file => '"' + file + '"')));
+        ((IUIAutomationValuePattern)dialog.GetCurrentPattern(UIA_PatternIds.UIA_ValuePatternId)).SetValue(string.Join(" ", files.Select(file => '"' + file + '"')));
         Invoke(Elements(WindowTree()).Single(e => e.CachedAutomationId == "1" && e.CachedControlType == 50031));
         // The attach step counts as finished only when every file name appears somewhere on the
         // page. A name that is never shown makes the wait time out.
@@ -938,7 +938,7 @@ internal static class ClaudeDesktopBridge
         // Range-style controls report their numeric value read live, formatted with the invariant
         // culture. Every other control uses the usual value text.
         string value = element.CachedControlType == 50012 || element.CachedControlType == 50016 ? Convert.ToString(element.GetCurrentPropertyValue(30047), System.Globalization.CultureInfo.InvariantCulture) : Value(element);
-        IUIAutomationExpandCollapsePattern expand = element.GetCurrentPattern(UIA_PatternIds.ExpandCollapsePatternId) as IUIAutomationExpandCollapsePattern;
+        IUIAutomationExpandCollapsePattern expand = element.GetCurrentPattern(UIA_PatternIds.UIA_ExpandCollapsePatternId) as IUIAutomationExpandCollapsePattern;
         // expanded is null for elements without an expand or collapse pattern, so clients can tell
         // "not expandable" apart from "collapsed".
         return new { title = Name(element), role = ToolRole(element), title2 = value, value = element.CachedControlType == ControlType.Document || element.CachedControlType == ControlType.Hyperlink ? value : "", expanded = expand == null ? (bool?)null : expand.CurrentExpandCollapseState == ExpandCollapseState.ExpandCollapseState_Expanded, children = children };
@@ -985,13 +985,13 @@ internal static class ClaudeDesktopBridge
         {
             IUIAutomationElement element = ToolTarget(root, (Dictionary<string, object>)p["target"]);
             if (method == "tools.set" && element.CachedControlType == 50016)
-                ((IUIAutomationRangeValuePattern)element.GetCurrentPattern(UIA_PatternIds.RangeValuePatternId)).SetValue(Convert.ToDouble(p["value"], System.Globalization.CultureInfo.InvariantCulture));
-            else if (method == "tools.set") ((IUIAutomationValuePattern)element.GetCurrentPattern(UIA_PatternIds.ValuePatternId)).SetValue(Param(p, "value"));
-            else if (element.CachedControlType == 50013 || element.CachedControlType == ControlType.ListItem) ((IUIAutomationSelectionItemPattern)element.GetCurrentPattern(UIA_PatternIds.SelectionItemPatternId)).Select();
+                ((IUIAutomationRangeValuePattern)element.GetCurrentPattern(UIA_PatternIds.UIA_RangeValuePatternId)).SetValue(Convert.ToDouble(p["value"], System.Globalization.CultureInfo.InvariantCulture));
+            else if (method == "tools.set") ((IUIAutomationValuePattern)element.GetCurrentPattern(UIA_PatternIds.UIA_ValuePatternId)).SetValue(Param(p, "value"));
+            else if (element.CachedControlType == 50013 || element.CachedControlType == ControlType.ListItem) ((IUIAutomationSelectionItemPattern)element.GetCurrentPattern(UIA_PatternIds.UIA_SelectionItemPatternId)).Select();
             else if (element.CachedControlType == 50003 || Role(element) == "combobox" || Convert.ToString(element.GetCachedPropertyValue(30102)).Contains("haspopup=menu")) ActivateMenu(element);
-            else if (element.GetCurrentPattern(UIA_PatternIds.ExpandCollapsePatternId) != null)
+            else if (element.GetCurrentPattern(UIA_PatternIds.UIA_ExpandCollapsePatternId) != null)
             {
-                IUIAutomationExpandCollapsePattern expand = (IUIAutomationExpandCollapsePattern)element.GetCurrentPattern(UIA_PatternIds.ExpandCollapsePatternId);
+                IUIAutomationExpandCollapsePattern expand = (IUIAutomationExpandCollapsePattern)element.GetCurrentPattern(UIA_PatternIds.UIA_ExpandCollapsePatternId);
                 // Elements that can expand and are not popups are toggled: a collapsed one is
                 // expanded, and one in any other state is collapsed.
                 if (expand.CurrentExpandCollapseState == ExpandCollapseState.ExpandCollapseState_Collapsed) expand.Expand(); else expand.Collapse();
@@ -1094,8 +1094,8 @@ internal static class ClaudeDesktopBridge
                 // collapsed without picking anything. The list of names has already been read by
                 // then.
                 if (requested.Length > 0 && requested != previous)
-                    ((IUIAutomationSelectionItemPattern)models.Single(e => ModelName(e) == requested).GetCurrentPattern(UIA_PatternIds.SelectionItemPatternId)).Select();
-                else ((IUIAutomationExpandCollapsePattern)Elements(targetRoot).Single(e => e.CachedControlType == ControlType.Button && Name(e).StartsWith("Model: ")).GetCurrentPattern(UIA_PatternIds.ExpandCollapsePatternId)).Collapse();
+                    ((IUIAutomationSelectionItemPattern)models.Single(e => ModelName(e) == requested).GetCurrentPattern(UIA_PatternIds.UIA_SelectionItemPatternId)).Select();
+                else ((IUIAutomationExpandCollapsePattern)Elements(targetRoot).Single(e => e.CachedControlType == ControlType.Button && Name(e).StartsWith("Model: ")).GetCurrentPattern(UIA_PatternIds.UIA_ExpandCollapsePatternId)).Collapse();
                 targetRoot = Wait(e => requested.Length == 0 || CurrentModel(e) == requested, "选择模型 " + requested);
                 CloseModelMenu();
                 targetRoot = Root();

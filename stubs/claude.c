@@ -1,7 +1,7 @@
 /*
  * Stand-in for the Claude desktop app's main window: an X11 top-level window named "Claude"
  * carrying _NET_WM_PID, mapped, running until it is closed or killed. What the app shows inside
- * it is read and worked through UI Automation, whose stand-in is stubs/PocketUIA.
+ * it is read and worked through UI Automation, whose stand-in is stubs/UIAutomationClient.
  */
 #include <X11/Xlib.h>
 #include <X11/Xatom.h>

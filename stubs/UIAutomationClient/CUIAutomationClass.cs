@@ -3,7 +3,7 @@
 // the page that this process keeps.
 using System;
 
-namespace PocketUIA
+namespace UIAutomationClient
 {
     public class CUIAutomationClass : IUIAutomation
     {

@@ -4,7 +4,7 @@
 using System;
 using System.Collections.Generic;
 
-namespace PocketUIA
+namespace UIAutomationClient
 {
     internal sealed class Element : IUIAutomationElement, IUIAutomationElementArray, IUIAutomationInvokePattern, IUIAutomationValuePattern,
         IUIAutomationRangeValuePattern, IUIAutomationExpandCollapsePattern, IUIAutomationTogglePattern, IUIAutomationSelectionItemPattern,
@@ -43,7 +43,7 @@ namespace PocketUIA
         {
             switch (propertyId)
             {
-                case UIA_PropertyIds.ValueValuePropertyId: return Value;
+                case UIA_PropertyIds.UIA_ValueValuePropertyId: return Value;
                 case 30101: return Role;
                 case 30102: return Aria;
                 case 30047: return Range == null ? (object)null : Range();
@@ -57,13 +57,13 @@ namespace PocketUIA
         {
             switch (patternId)
             {
-                case UIA_PatternIds.InvokePatternId: return OnInvoke == null ? null : this;
-                case UIA_PatternIds.ValuePatternId: return OnSetValue == null ? null : this;
-                case UIA_PatternIds.RangeValuePatternId: return OnSetRange == null ? null : this;
-                case UIA_PatternIds.ExpandCollapsePatternId: return Expanded == null ? null : this;
-                case UIA_PatternIds.SelectionItemPatternId: return OnSelect == null ? null : this;
-                case UIA_PatternIds.TextPatternId: return Content == null ? null : this;
-                case UIA_PatternIds.TogglePatternId: return Toggled == null ? null : this;
+                case UIA_PatternIds.UIA_InvokePatternId: return OnInvoke == null ? null : this;
+                case UIA_PatternIds.UIA_ValuePatternId: return OnSetValue == null ? null : this;
+                case UIA_PatternIds.UIA_RangeValuePatternId: return OnSetRange == null ? null : this;
+                case UIA_PatternIds.UIA_ExpandCollapsePatternId: return Expanded == null ? null : this;
+                case UIA_PatternIds.UIA_SelectionItemPatternId: return OnSelect == null ? null : this;
+                case UIA_PatternIds.UIA_TextPatternId: return Content == null ? null : this;
+                case UIA_PatternIds.UIA_TogglePatternId: return Toggled == null ? null : this;
                 default: return null;
             }
         }

@@ -9,7 +9,7 @@ using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 
-namespace PocketUIA
+namespace UIAutomationClient
 {
     internal sealed class Page
     {

@@ -1,6 +1,6 @@
 // Stand-in for the Windows UI Automation COM interop (UIAutomationClient imported by tlbimp): the
 // shapes that ClaudeDesktopBridge calls, with UI Automation's own id values. There is no COM here.
-namespace PocketUIA
+namespace UIAutomationClient
 {
     public enum TreeScope { TreeScope_Element = 1, TreeScope_Children = 2, TreeScope_Descendants = 4, TreeScope_Subtree = 7 }
 
@@ -10,18 +10,18 @@ namespace PocketUIA
 
     public static class UIA_PatternIds
     {
-        public const int InvokePatternId = 10000;
-        public const int ValuePatternId = 10002;
-        public const int RangeValuePatternId = 10003;
-        public const int ExpandCollapsePatternId = 10005;
-        public const int SelectionItemPatternId = 10010;
-        public const int TextPatternId = 10014;
-        public const int TogglePatternId = 10015;
+        public const int UIA_InvokePatternId = 10000;
+        public const int UIA_ValuePatternId = 10002;
+        public const int UIA_RangeValuePatternId = 10003;
+        public const int UIA_ExpandCollapsePatternId = 10005;
+        public const int UIA_SelectionItemPatternId = 10010;
+        public const int UIA_TextPatternId = 10014;
+        public const int UIA_TogglePatternId = 10015;
     }
 
     public static class UIA_PropertyIds
     {
-        public const int ValueValuePropertyId = 30045;
+        public const int UIA_ValueValuePropertyId = 30045;
     }
 
     public interface IUIAutomationCondition { }
