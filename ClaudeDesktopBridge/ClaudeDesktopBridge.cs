@@ -14,7 +14,7 @@ using UIAutomationClient;
 internal static class ClaudeDesktopBridge
 {
     private static readonly JavaScriptSerializer Json = new JavaScriptSerializer { MaxJsonLength = 16 * 1024 * 1024 };
-    private static readonly IUIAutomation UI = (IUIAutomation)new CUIAutomationClass();
+    private static readonly IUIAutomation UI = new CUIAutomationClass();
     private static readonly IUIAutomationCacheRequest Cache = CreateCache();
     private static IntPtr Window;
 
@@ -61,7 +61,7 @@ internal static class ClaudeDesktopBridge
         IUIAutomationCacheRequest cache = UI.CreateCacheRequest();
         // One request caches the element and all of its descendants from the raw view, so each
         // later walk reads cached values instead of making a cross-process call per property.
-        cache.TreeScope = (TreeScope)(TreeScope.TreeScope_Element | TreeScope.TreeScope_Children | TreeScope.TreeScope_Descendants);
+        cache.TreeScope = TreeScope.TreeScope_Element | TreeScope.TreeScope_Children | TreeScope.TreeScope_Descendants;
         cache.TreeFilter = UI.RawViewCondition;
         foreach (int property in new[] { 30003, 30005, 30008, 30010, 30011, 30022, UIA_PropertyIds.UIA_ValueValuePropertyId, 30101, 30102 })
             cache.AddProperty(property);
@@ -311,9 +311,9 @@ internal static class ClaudeDesktopBridge
         // While a reply is streaming, navigating to the history would disturb it, so only a
         // snapshot of the current page is returned with an empty list.
         if (Running(root)) return new { items = new object[] { }, snapshot = Snapshot(root) };
-        IUIAutomationElement root2 = History();
-        Dictionary<string, Queue<long>> dates = RecentDates(root2);
-        var items = Elements(root2).Where(e => e.CachedControlType == ControlType.Hyperlink && Value(e).StartsWith("https://claude.ai/chat/")).Select(e => new
+        IUIAutomationElement history = History();
+        Dictionary<string, Queue<long>> dates = RecentDates(history);
+        var items = Elements(history).Where(e => e.CachedControlType == ControlType.Hyperlink && Value(e).StartsWith("https://claude.ai/chat/")).Select(e => new
         {
             id = new Uri(Value(e)).AbsolutePath.Substring(6),
             title = Name(e),
@@ -324,7 +324,7 @@ internal static class ClaudeDesktopBridge
         if (activeId.Length > 0) Open(activeId);
         else
         {
-            Invoke(Button(root2, "New"));
+            Invoke(Button(history, "New"));
             Wait(e => new Uri(Value(e)).AbsolutePath == "/new", "返回新对话");
         }
         return new { items, snapshot = Snapshot(Root()) };

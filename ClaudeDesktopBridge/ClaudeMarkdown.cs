@@ -39,13 +39,12 @@ internal static class ClaudeMarkdown
                 var fence = new string('`', longest);
                 return fence + " " + node.text + " " + fence;
             case "codeblock":
-                var code = node.text;
                 int blockLongest = 3;
                 // The fence starts at three backticks and grows past any run in the code, so a
                 // block that contains "```" gets a four-backtick fence.
-                foreach (Match m in Regex.Matches(code, "`+")) blockLongest = Math.Max(blockLongest, m.Length + 1);
+                foreach (Match m in Regex.Matches(node.text, "`+")) blockLongest = Math.Max(blockLongest, m.Length + 1);
                 var blockFence = new string('`', blockLongest);
-                return "\n\n" + blockFence + node.language + "\n" + code + "\n" + blockFence + "\n\n";
+                return "\n\n" + blockFence + node.language + "\n" + node.text + "\n" + blockFence + "\n\n";
             case "grid":
                 var rows = Descendants(node)
                     .Where(n => n.role == "row")
@@ -76,7 +75,7 @@ internal static class ClaudeMarkdown
                 // Bullet glyphs become "- ", and continuation lines are indented by the marker
                 // width to stay inside the item.
                 var item = Regex.Replace(body.Trim(), @"^[•◦▪] ", "- ");
-                var indent = System.Text.RegularExpressions.Regex.Match(item, @"^(?:- |\d+[.)] )").Length;
+                var indent = Regex.Match(item, @"^(?:- |\d+[.)] )").Length;
                 return item.Replace("\n", "\n" + new string(' ', indent)) + "\n";
             case "list": return "\n\n" + body + "\n\n";
             case "blockquote": return "\n\n> " + body.Trim().Replace("\n", "\n> ") + "\n\n";

@@ -73,8 +73,7 @@ public sealed class GoalRelayPipe {
   static async Task Run() {
     string name;
     var reader = new Lines(Console.OpenStandardInput(), 32 * 1024 * 1024);
-    string first = await reader.Next();
-    var start = Parse(first);
+    var start = Parse(await reader.Next());
     // The first stdin line must be an object holding only a string pipeName. Anything else ends
     // the process with exit status 1.
     if (start.Count != 1 || !start.ContainsKey("pipeName") || !(start["pipeName"] is string)) { throw new InvalidDataException(); }

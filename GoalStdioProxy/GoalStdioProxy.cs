@@ -26,12 +26,12 @@ public static class GoalStdioProxy {
   var startInfo=new ProcessStartInfo(appServer?config["node"]:config["binary"],string.Join(" ",childArgs.Select(Quote)))
    {UseShellExecute=false,CreateNoWindow=true,WorkingDirectory=Directory.GetCurrentDirectory(),RedirectStandardInput=true,RedirectStandardOutput=true,RedirectStandardError=true};
   using(var child=Process.Start(startInfo)){
-   var first=Task.Run(()=>CopyInput(Console.OpenStandardInput(),child.StandardInput.BaseStream));
-   var second=Task.Run(()=>child.StandardOutput.BaseStream.CopyToAsync(Console.OpenStandardOutput()));
-   var third=Task.Run(()=>child.StandardError.BaseStream.CopyToAsync(Console.OpenStandardError()));
+   var input=Task.Run(()=>CopyInput(Console.OpenStandardInput(),child.StandardInput.BaseStream));
+   var output=Task.Run(()=>child.StandardOutput.BaseStream.CopyToAsync(Console.OpenStandardOutput()));
+   var error=Task.Run(()=>child.StandardError.BaseStream.CopyToAsync(Console.OpenStandardError()));
    // Output and error are awaited so nothing the child prints is lost. Input copying is not
    // awaited because stdin may never reach end of input.
-   await Task.Run(()=>child.WaitForExit()); await Task.WhenAll(second,third); GC.KeepAlive(first);
+   await Task.Run(()=>child.WaitForExit()); await Task.WhenAll(output,error); GC.KeepAlive(input);
    return child.ExitCode;
   }
  }

@@ -49,10 +49,10 @@ internal sealed class PocketTray : Form {
     }
     // Only one pairing window is kept. The old one closes before the new one is assigned.
     if (pairingWindow != null) pairingWindow.Close();
-    var window = new Color[] { Color.FromArgb(245, 245, 247), Color.FromArgb(229, 229, 234), Color.FromArgb(110, 110, 115), Color.FromArgb(0, 122, 255) };
+    var colors = new Color[] { Color.FromArgb(245, 245, 247), Color.FromArgb(229, 229, 234), Color.FromArgb(110, 110, 115), Color.FromArgb(0, 122, 255) };
     var form = new Form {
       Text = "Code Pocket · 绑定手机", Icon = trayIcon, ClientSize = new Size(400, 560), StartPosition = FormStartPosition.CenterScreen,
-      FormBorderStyle = FormBorderStyle.FixedDialog, MaximizeBox = false, BackColor = window[0],
+      FormBorderStyle = FormBorderStyle.FixedDialog, MaximizeBox = false, BackColor = colors[0],
       Font = new Font("Microsoft YaHei UI", 9.75F)
     };
     Bitmap bitmap;
@@ -68,12 +68,12 @@ internal sealed class PocketTray : Form {
       using (var stream = new MemoryStream(wechatBytes)) using (var image = Image.FromStream(stream)) wechatBitmap = new Bitmap(image);
     }
     var card = new Panel { Bounds = new Rectangle(20, 20, 360, 440), BackColor = Color.White };
-    card.Paint += (s, e) => { using (var pen = new Pen(window[1])) e.Graphics.DrawRectangle(pen, 0, 0, card.Width - 1, card.Height - 1); };
+    card.Paint += (s, e) => { using (var pen = new Pen(colors[1])) e.Graphics.DrawRectangle(pen, 0, 0, card.Width - 1, card.Height - 1); };
     var picture = new PictureBox { Image = bitmap, SizeMode = PictureBoxSizeMode.Zoom, Bounds = new Rectangle(60, 28, 240, 240) };
     var title = new Label { Text = "扫码连接手机", Font = new Font("Microsoft YaHei UI", 12F, FontStyle.Bold), TextAlign = ContentAlignment.MiddleCenter, Bounds = new Rectangle(20, 284, 320, 30) };
-    var caption = new Label { Text = "在 Code Pocket 中扫码，邀请 5 分钟内有效", ForeColor = window[2],
+    var caption = new Label { Text = "在 Code Pocket 中扫码，邀请 5 分钟内有效", ForeColor = colors[2],
       TextAlign = ContentAlignment.TopCenter, Bounds = new Rectangle(20, 316, 320, 44) };
-    var regenerate = new Button { Text = "重新生成", Bounds = new Rectangle(28, 372, 148, 40), FlatStyle = FlatStyle.Flat, BackColor = window[3], ForeColor = Color.White, Cursor = Cursors.Hand };
+    var regenerate = new Button { Text = "重新生成", Bounds = new Rectangle(28, 372, 148, 40), FlatStyle = FlatStyle.Flat, BackColor = colors[3], ForeColor = Color.White, Cursor = Cursors.Hand };
     regenerate.FlatAppearance.BorderSize = 0;
     regenerate.Click += (s, e) => { form.Close(); ShowPairing(); };
     var copy = new Button { Text = "复制凭据", Bounds = new Rectangle(184, 372, 148, 40), FlatStyle = FlatStyle.Flat, BackColor = Color.FromArgb(235, 235, 240), ForeColor = Color.Black, Cursor = Cursors.Hand };
@@ -86,7 +86,7 @@ internal sealed class PocketTray : Form {
     var links = new FlowLayoutPanel { Bounds = new Rectangle(20, 472, 360, 28), FlowDirection = FlowDirection.LeftToRight, WrapContents = false };
     if (wechatBitmap != null) {
       var showingWechat = false;
-      var switchCode = new LinkLabel { Text = "切换到微信小程序二维码", AutoSize = true, LinkColor = window[3], Margin = new Padding(0, 0, 18, 0) };
+      var switchCode = new LinkLabel { Text = "切换到微信小程序二维码", AutoSize = true, LinkColor = colors[3], Margin = new Padding(0, 0, 18, 0) };
       switchCode.LinkClicked += (s, e) => {
         showingWechat = !showingWechat;
         picture.Image = showingWechat ? wechatBitmap : bitmap;
@@ -99,7 +99,7 @@ internal sealed class PocketTray : Form {
       };
       links.Controls.Add(switchCode);
     }
-    var guide = new LinkLabel { Text = "网页授权指南", AutoSize = true, LinkColor = window[3], Margin = new Padding(0) };
+    var guide = new LinkLabel { Text = "网页授权指南", AutoSize = true, LinkColor = colors[3], Margin = new Padding(0) };
     guide.LinkClicked += (s, e) => ShowAuthorizationGuide();
     links.Controls.Add(guide);
     form.Controls.Add(links);
